@@ -150,10 +150,6 @@ namespace SilverlightApplication24
 			if (_bIsUse == false)
 				return;
 
-    			btnAccess.IsEnabled = false;
-			btnCapture.IsEnabled = false;
-			btnStop.IsEnabled = true;
-			
             System.Windows.Controls.SaveFileDialog sfd = new System.Windows.Controls.SaveFileDialog();
             sfd.DefaultExt = ".avi";
             sfd.Filter = "AVI files (*.avi)|*.avi";
@@ -208,9 +204,16 @@ namespace SilverlightApplication24
                     
                     // Go!
                     _capSource.Start();
+					btnAccess.IsEnabled = false;
+					btnCapture.IsEnabled = false;
+					btnStop.IsEnabled = true;
                 }
                 catch (Exception e)
                 {
+					if (_writer.OutStream != null)
+						_writer.OutStream.Close();
+					if (_timer != null)
+						_timer.Stop();
                     System.Windows.MessageBox.Show(e.Message + "\n" + e.InnerException + "\n" + e.StackTrace);
                 }
             }
@@ -248,6 +251,7 @@ namespace SilverlightApplication24
 			btnStop.IsEnabled = false;
 			
             _capSource.Stop();
+			_timer.Stop();
 			_writer.OutStream.Flush();
    		 _writer.OutStream.Close();
         }
